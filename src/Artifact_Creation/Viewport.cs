@@ -3,14 +3,14 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using RevitAssemblyResolver;
-using RevitExtractor.Artifact.Extensions;
 using Autodesk.RevitExtractor.Artifact.Levels;
+using Level = Autodesk.Revit.DB.Level;
+using ViewPlan = Autodesk.Revit.DB.ViewPlan;
 
 namespace Autodesk.RevitExtractor.Artifact.Viewports
 {
     using log4net;
     using ExtractorToolkitInterop;
-    using Converters;
     using Newtonsoft.Json;
 
     public class Viewport

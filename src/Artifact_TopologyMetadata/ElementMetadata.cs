@@ -8,7 +8,6 @@ using RevitAssemblyResolver;
 
 namespace Autodesk.RevitExtractor.Artifact.TopologyMetadata
 {
-    using Converters;
 
     public class ElementMetadata
     {

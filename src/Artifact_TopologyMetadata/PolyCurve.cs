@@ -3,7 +3,6 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.RevitExtractor.Artifact.TopologyMetadata
 {
-    using Converters;
 
     public class PolyCurve : IProfile
     {

@@ -16,7 +16,7 @@ namespace Autodesk.RevitExtractor.Artifact.Levels
         [JsonProperty(Required = Required.Always)]
         public double Offset { get; private set; }
 
-        public static ClipPlane Get(ViewPlan viewPlan, PlanViewPlane plane)
+        public static ClipPlane Get(Autodesk.Revit.DB.ViewPlan viewPlan, PlanViewPlane plane)
         {
             var viewRange = viewPlan.GetViewRange();
             var levelId = viewRange.GetLevelId(plane);

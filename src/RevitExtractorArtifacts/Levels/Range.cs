@@ -26,7 +26,7 @@ namespace Autodesk.RevitExtractor.Artifact.Levels
                 CutPlane == null;
         }
 
-        public static Range Get(ViewPlan viewPlan)
+        public static Range Get(Autodesk.Revit.DB.ViewPlan viewPlan)
         {
             var vp = new Range
             {

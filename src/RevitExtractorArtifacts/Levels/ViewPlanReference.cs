@@ -7,9 +7,9 @@ namespace Autodesk.RevitExtractor.Artifact.Levels
     ///     Class that handles the ViewPlan Element.
     /// </summary>
     [DebuggerDisplay("{Id}: {Name}")]
-    public class ViewPlanReference : ElementReference<ViewPlan>
+    public class ViewPlanReference : ElementReference<Autodesk.Revit.DB.ViewPlan>
     {
-        public ViewPlanReference(ViewPlan viewPlan) : base(viewPlan)
+        public ViewPlanReference(Autodesk.Revit.DB.ViewPlan viewPlan) : base(viewPlan)
         {
         }
 
@@ -18,7 +18,7 @@ namespace Autodesk.RevitExtractor.Artifact.Levels
         /// </summary>
         /// <param name="viewPlan"></param>
         /// <returns>ViewPlanReference</returns>
-        public new static ViewPlanReference Get(ViewPlan viewPlan)
+        public new static ViewPlanReference Get(Autodesk.Revit.DB.ViewPlan viewPlan)
         {
             return new ViewPlanReference(viewPlan);
         }

@@ -16,8 +16,6 @@ using System.Security.Permissions;
 using System.Reflection;
 using Newtonsoft.Json;
 using ExtractorToolkitInterop;
-using AECDMSharedComponent;
-using AECDMSharedComponentFactory;
 using Autodesk.ExtractorUtility.Progress;
 using RVT2LMV;
 using RevitAssemblyResolver;
@@ -119,6 +117,26 @@ namespace Autodesk.RevitExtractor
             {
                 Cleanup();
             }
+        }
+
+        /// <summary>
+        /// Logs to the console and to a log file beside the journal.
+        /// </summary>
+        private static void ConfigureLogger()
+        {
+            var layout = new log4net.Layout.PatternLayout("%date [%thread] %-5level %logger - %message%newline");
+            layout.ActivateOptions();
+            var console = new log4net.Appender.ConsoleAppender { Layout = layout };
+            console.ActivateOptions();
+            var file = new log4net.Appender.FileAppender
+            {
+                Layout = layout,
+                File = Path.Combine(options.JournalPath ?? Path.GetDirectoryName(options.RvtPath), $"RevitExtractor_Client_{options.ClientType}.log"),
+                AppendToFile = false
+            };
+            file.ActivateOptions();
+            log4net.Config.BasicConfigurator.Configure(log4net.LogManager.GetRepository(Assembly.GetExecutingAssembly()), console, file);
+            log = log4net.LogManager.GetLogger(typeof(Program));
         }
 
         private static void Cleanup()
@@ -412,7 +430,7 @@ namespace Autodesk.RevitExtractor
                 }
                 else
                 {
-                    Utility.SwitchJournalFolder(rceProduct, journalPath);
+                    Task.Utility.SwitchJournalFolder(rceProduct, journalPath);
                 }
             }
 

@@ -39,7 +39,7 @@ namespace Autodesk.RevitExtractor.Task
 
                 string filePath = Path.Combine(view.FilePath, DWGFormat);
                 string exportFilePath, viewDirectoryPath;
-                exportFilePath = FileUtility.GetFullFilePath(filePath, Utility.Utility.encodeFileName(view.ViewName), DWGFormat, out viewDirectoryPath);
+                exportFilePath = FileUtility.GetFullFilePath(filePath, Utility.encodeFileName(view.ViewName), DWGFormat, out viewDirectoryPath);
 
                 try
                 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
-using LMVTK.BoundingBoxConverter;
 using Autodesk.RevitExtractor.ToolkitUtility;
 using Autodesk.ExtractorUtility;
 using Autodesk.Revit.DB;
