@@ -181,9 +181,16 @@ namespace MainProcess
             var msg = MessageFactory.FromJson(line);
             if (msg is StatusReportMsg status && status.Message == "DSM_InitialBubbleInformation")
             {
-                Directory.CreateDirectory(outdir);
                 var bubble = JObject.FromObject(status.FileProps ?? new Dictionary<string, string>());
-                File.WriteAllText(Path.Combine(outdir, "bubble.json"), bubble.ToString(Formatting.Indented));
+                try
+                {
+                    Directory.CreateDirectory(outdir);
+                    File.WriteAllText(Path.Combine(outdir, "bubble.json"), bubble.ToString(Formatting.Indented));
+                }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                {
+                    Log("cannot write bubble.json: " + ex.Message);
+                }
             }
             else if (msg is DBTaskObjectIDsMsg && index == 0)
             {

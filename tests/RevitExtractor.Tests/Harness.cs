@@ -1,0 +1,87 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace RevitExtractor.Tests
+{
+    /// <summary>
+    /// One run of the main-process stand-in, and so of the clients, as the service starts them: the messages it
+    /// printed, its exit code and the client's log.
+    /// </summary>
+    public sealed class Run
+    {
+        public static readonly string Bin = AppContext.BaseDirectory;
+        public static readonly string Sample = Path.GetFullPath(Path.Combine(Bin, "../../../../../stubs/sample"));
+        public static readonly string SampleRce = Path.Combine(Sample, "RCE");
+
+        public List<JObject> Messages { get; } = new List<JObject>();
+        public int ExitCode { get; private set; }
+        public string Folder { get; private set; }
+
+        /// <summary>A new folder holding the sample model (as "model.rvt", changed by edit) and an index.json.</summary>
+        public static string Model(Action<JObject> edit = null, object index = null)
+        {
+            var folder = Directory.CreateTempSubdirectory("rvtx").FullName;
+            var model = JObject.Parse(File.ReadAllText(Path.Combine(Sample, "sample.rvt")));
+            edit?.Invoke(model);
+            File.WriteAllText(Path.Combine(folder, "model.rvt"), model.ToString());
+            File.WriteAllText(Path.Combine(folder, "index.json"), index == null ? File.ReadAllText(Path.Combine(Sample, "index.json")) : JObject.FromObject(index).ToString());
+            return Path.Combine(folder, "model.rvt");
+        }
+
+        public static Run Start(string model, int processes, params string[] options)
+        {
+            return Start(model, processes, new Dictionary<string, string>(), options);
+        }
+
+        public static Run Start(string model, int processes, IDictionary<string, string> environment, params string[] options)
+        {
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            start.ArgumentList.Add(Path.Combine(Bin, "MainProcess.dll"));
+            start.ArgumentList.Add(model);
+            start.ArgumentList.Add(processes.ToString());
+            foreach (var option in options.Contains("--rce") ? options : options.Concat(new[] { "--rce", SampleRce }))
+            {
+                start.ArgumentList.Add(option);
+            }
+            foreach (var pair in environment)
+            {
+                start.Environment[pair.Key] = pair.Value;
+            }
+            var run = new Run { Folder = Path.GetDirectoryName(model) };
+            using (var process = Process.Start(start))
+            {
+                process.ErrorDataReceived += (sender, e) => { };
+                process.BeginErrorReadLine();
+                string line;
+                while ((line = process.StandardOutput.ReadLine()) != null)
+                {
+                    run.Messages.Add((JObject)JObject.Parse(line)["message"]);
+                }
+                Assert.True(process.WaitForExit(120000), "the main process did not end");
+                run.ExitCode = unchecked((sbyte)process.ExitCode);
+            }
+            return run;
+        }
+
+        public string Output => Path.Combine(Folder, "output");
+
+        public string Log => File.ReadAllText(Path.Combine(Folder, "RevitExtractor_Client_0.log"));
+
+        /// <summary>The messages whose "Message" is the given one.</summary>
+        public List<JObject> Of(string message)
+        {
+            return Messages.Where(m => (string)m["Message"] == message).ToList();
+        }
+
+        /// <summary>The names of the tasks whose [[extractor-metrics]] timing arrived, in order.</summary>
+        public List<string> TaskTimings()
+        {
+            return Messages.Select(m => m.SelectToken("ComplexFieldProps.rvt-TaskData.rvt-TaskName")).Where(t => t != null).Select(t => (string)t).ToList();
+        }
+    }
+}
