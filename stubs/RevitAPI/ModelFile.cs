@@ -113,6 +113,7 @@ namespace Autodesk.Revit.DB
             [BuiltInParameter.VIEWER_VOLUME_OF_INTEREST_CROP] = "Scope Box",
             [BuiltInParameter.VIEW_PHASE] = "Phase",
             [BuiltInParameter.VIEW_PHASE_FILTER] = "Phase Filter",
+            [BuiltInParameter.PHASE_CREATED] = "Phase Created",
             [BuiltInParameter.DUCT_FITTING_AND_ACCESSORY_PRESSURE_DROP] = "Pressure Drop",
             [BuiltInParameter.PIPE_FITTING_AND_ACCESSORY_PRESSURE_DROP] = "Pressure Drop",
             [BuiltInParameter.VIEW_PARENT_VIEW_NAME] = "Parent View",

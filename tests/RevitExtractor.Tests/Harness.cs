@@ -6,6 +6,10 @@ using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
+// The clients of one job share marks in the temp folder ("<client>.RenderInitialized.txt", held open while they
+// run): one job at a time, as on a service machine.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace RevitExtractor.Tests
 {
     /// <summary>
@@ -71,6 +75,35 @@ namespace RevitExtractor.Tests
         public string Output => Path.Combine(Folder, "output");
 
         public string Log => File.ReadAllText(Path.Combine(Folder, "RevitExtractor_Client_0.log"));
+
+        /// <summary>The element of a model file with that id.</summary>
+        public static JObject Element(JObject model, int id)
+        {
+            return (JObject)model["elements"].First(e => (int)e["id"] == id);
+        }
+
+        /// <summary>Adds elements, given as JSON, to a model file.</summary>
+        public static void Add(JObject model, params string[] elements)
+        {
+            foreach (var element in elements)
+            {
+                ((JArray)model["elements"]).Add(JObject.Parse(element));
+            }
+        }
+
+        public JObject Bubble => (JObject)Assert.Single(Of("DSM_InitialBubbleInformation"))["FileProps"];
+
+        /// <summary>The view information of the initial bubble ("view3ds" or "view2ds").</summary>
+        public List<JObject> BubbleViews(string key)
+        {
+            return JArray.Parse((string)Bubble[key]).Cast<JObject>().ToList();
+        }
+
+        /// <summary>The view information that the tasks reported, by view name.</summary>
+        public Dictionary<string, JObject> ViewInformation()
+        {
+            return Of("DSM_ViewInformation").Select(m => JObject.Parse((string)m["FileProps"]["value"])).ToDictionary(v => (string)v["ViewName"]);
+        }
 
         /// <summary>The messages whose "Message" is the given one.</summary>
         public List<JObject> Of(string message)
