@@ -34,7 +34,7 @@ namespace Autodesk.Revit.DB
         public ElementId LevelId => _levelId;
         public Location Location => _location;
         public ElementId OwnerViewId => _ownerViewId;
-        public ParameterSet Parameters => new ParameterSet(_parameters);
+        public ParameterSet Parameters => new ParameterSet(AllParameters());
         public string UniqueId => _uniqueId;
 
         public virtual string Name
@@ -69,6 +69,20 @@ namespace Autodesk.Revit.DB
                 return null;
             }
             return _faces.Count > 0 || _location != null || _boundingBox != null ? new GeometryElement() : null;
+        }
+
+        private static readonly ElementId[] TypeIdentityParameters =
+        {
+            new ElementId(BuiltInParameter.ALL_MODEL_TYPE_MARK), new ElementId(BuiltInParameter.ALL_MODEL_TYPE_DESCRIPTION)
+        };
+
+        // The element's parameters and, for an instance, the identity data of its type (type mark and description).
+        private IEnumerable<Parameter> AllParameters()
+        {
+            var type = _typeId == ElementId.InvalidElementId ? null : _document.GetElement(_typeId);
+            var typeIdentity = type == null ? Enumerable.Empty<Parameter>()
+                : type._parameters.Where(p => TypeIdentityParameters.Contains(p.Id) && _parameters.All(own => own.Id != p.Id));
+            return _parameters.Concat(typeIdentity);
         }
 
         public Parameter get_Parameter(BuiltInParameter parameterId)
@@ -145,9 +159,9 @@ namespace Autodesk.Revit.DB
         {
             if (paramIds == null)
             {
-                return _parameters;
+                return AllParameters();
             }
-            return paramIds.Select(id => _parameters.FirstOrDefault(p => p.Id == id)).Where(p => p != null).Distinct();
+            return paramIds.Select(id => AllParameters().FirstOrDefault(p => p.Id == id)).Where(p => p != null).Distinct();
         }
 
         internal virtual void CheckName(string name)

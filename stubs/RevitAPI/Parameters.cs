@@ -392,6 +392,8 @@ namespace Autodesk.Revit.DB
         internal string _valueString;
         private readonly ForgeTypeId _unit;
 
+        public Element Element => _element;
+
         internal Parameter(Element element, Definition definition, ElementId id, Guid guid, StorageType storageType,
             object value, ForgeTypeId unit, bool isReadOnly, string valueString)
         {

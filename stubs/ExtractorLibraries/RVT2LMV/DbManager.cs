@@ -6,7 +6,8 @@
 // Attributes (LMV data types 1 boolean, 2 integer, 3 double, 11 db key, 20 string): "name"/"__name__" (element name),
 // "Category"/"__category__" ("Revit <category>", hidden), "instanceof_objid"/"__instanceof__" (entity of the element's type,
 // hidden), "viewable_in"/"__viewable_in__" (unique id of each view the element was exported in, hidden) and every property of
-// the IPropertyProvider (name, category, description = PropertyDefinition.DataType, data_type_context = unit, flags, precision).
+// the IPropertyProvider (name, category, description = PropertyDefinition.DataType, data_type_context = unit or "hyperlink"
+// for a URL, flags, precision).
 // SaveProperties(idsOnly, directory) writes gzip JSON arrays: objects_ids.json.gz [0, key1, key2, ...];
 // objects_attrs.json.gz [0, [name, category, dataType, dataTypeContext, description, displayName, flags, precision], ...];
 // objects_vals.json.gz [0, value1, ...]; objects_avs.json.gz [attrId, valId, attrId, valId, ...];
@@ -353,8 +354,9 @@ namespace RVT2LMV
                     {
                         AddPair(entity, AttributeId("instanceof_objid", "__instanceof__", TypeDbKey, null, null, FlagHidden, 0), entity.TypeEntity);
                     }
+                    // the element's own parameters; what it shows of its type is for the provider to add
                     var paramIds = element.Parameters.Cast<Parameter>()
-                        .Where(p => _paramDefManager == null || _paramDefManager.GetParamDef(p) != null)
+                        .Where(p => p.Element == element && (_paramDefManager == null || _paramDefManager.GetParamDef(p) != null))
                         .Select(p => p.Id).ToList();
                     foreach (var property in _propertyProvider.GetProperties(element, paramIds) ?? new List<PropertyBase>())
                     {
@@ -381,7 +383,8 @@ namespace RVT2LMV
             switch (property)
             {
                 case StringProperty s:
-                    AddPair(entity, AttributeId(def.Name, def.Category, TypeString, def.Unit, def.DataType, def.Flags, 0), s.Value ?? string.Empty);
+                    // a hyperlink is a string whose data type context says so
+                    AddPair(entity, AttributeId(def.Name, def.Category, TypeString, s.IsHyperLink ? "hyperlink" : def.Unit, def.DataType, def.Flags, 0), s.Value ?? string.Empty);
                     break;
                 case DoubleProperty d:
                     var unit = string.IsNullOrEmpty(d.Unit) ? def.Unit : d.Unit;
