@@ -64,7 +64,10 @@ namespace RevitExtractor.Tests
                 string line;
                 while ((line = process.StandardOutput.ReadLine()) != null)
                 {
-                    run.Messages.Add((JObject)JObject.Parse(line)["message"]);
+                    var printed = JObject.Parse(line);
+                    var message = (JObject)printed["message"];
+                    message["Client"] = printed["client"];
+                    run.Messages.Add(message);
                 }
                 Assert.True(process.WaitForExit(120000), "the main process did not end");
                 run.ExitCode = unchecked((sbyte)process.ExitCode);
@@ -74,7 +77,12 @@ namespace RevitExtractor.Tests
 
         public string Output => Path.Combine(Folder, "output");
 
-        public string Log => File.ReadAllText(Path.Combine(Folder, "RevitExtractor_Client_0.log"));
+        public string Log => LogOf(0);
+
+        public string LogOf(int client)
+        {
+            return File.ReadAllText(Path.Combine(Folder, $"RevitExtractor_Client_{client}.log"));
+        }
 
         /// <summary>The element of a model file with that id.</summary>
         public static JObject Element(JObject model, int id)
