@@ -85,8 +85,8 @@ namespace RevitExtractor.Tests
         public void PropertyDatabaseThatFailsStopsTheTwoDClients()
         {
             var model = Run.Model();
-            Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(model), "output"));
-            File.WriteAllText(Path.Combine(Path.GetDirectoryName(model), "output", "Resource"), "a file where the database folder would be");
+            // a folder where the database file would be
+            Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(model), "output", "Resource", "model.sdb"));
 
             var run = Run.Start(model, 3, "--dwfx", "--propdb", "--postpropdb");
 

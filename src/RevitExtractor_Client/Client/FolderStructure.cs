@@ -6,7 +6,7 @@ using log4net;
 namespace Autodesk.RevitExtractor
 {
     /// <summary>
-    /// The output folders: the root, its Resource and Extended folders and one staging folder per view below Resource.
+    /// The output folders, created: the root, its Resource and Extended folders and one staging folder per view below Resource.
     /// </summary>
     public class FolderStructure
     {
@@ -15,6 +15,8 @@ namespace Autodesk.RevitExtractor
         public FolderStructure(string outdir, string outdirRoot)
         {
             Root = outdir;
+            Directory.CreateDirectory(ResourceFolder);
+            Directory.CreateDirectory(ExtendedFolder);
         }
 
         public string Root { get; }
