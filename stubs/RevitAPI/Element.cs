@@ -71,6 +71,22 @@ namespace Autodesk.Revit.DB
             return _faces.Count > 0 || _location != null || _boundingBox != null ? new GeometryElement() : null;
         }
 
+        // The model's transform of a placed element, else the one of its location point (rotation about Z).
+        internal Transform PlacementTransform(Transform transform)
+        {
+            if (transform != null)
+            {
+                return new Transform(transform);
+            }
+            if (_location is LocationPoint lp)
+            {
+                var t = Transform.CreateRotation(XYZ.BasisZ, lp.Rotation);
+                t.Origin = lp.Point;
+                return t;
+            }
+            return new Transform(Transform.Identity);
+        }
+
         private static readonly ElementId[] TypeIdentityParameters =
         {
             new ElementId(BuiltInParameter.ALL_MODEL_TYPE_MARK), new ElementId(BuiltInParameter.ALL_MODEL_TYPE_DESCRIPTION)
@@ -333,20 +349,9 @@ namespace Autodesk.Revit.DB
         public Element Host => _document.GetElement(_hostId);
         public Reference HostFace => _hostFace;
 
-        // The model's transform, else the one of the location point (rotation about Z).
         public Transform GetTransform()
         {
-            if (_transform != null)
-            {
-                return new Transform(_transform);
-            }
-            if (_location is LocationPoint lp)
-            {
-                var t = Transform.CreateRotation(XYZ.BasisZ, lp.Rotation);
-                t.Origin = lp.Point;
-                return t;
-            }
-            return new Transform(Transform.Identity);
+            return PlacementTransform(_transform);
         }
     }
 
@@ -547,17 +552,7 @@ namespace Autodesk.Revit.DB
 
         public Transform GetTotalTransform()
         {
-            if (_transform != null)
-            {
-                return new Transform(_transform);
-            }
-            if (_location is LocationPoint lp)
-            {
-                var t = Transform.CreateRotation(XYZ.BasisZ, lp.Rotation);
-                t.Origin = lp.Point;
-                return t;
-            }
-            return new Transform(Transform.Identity);
+            return PlacementTransform(_transform);
         }
     }
 }
