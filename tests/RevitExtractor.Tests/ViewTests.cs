@@ -24,6 +24,8 @@ namespace RevitExtractor.Tests
             Assert.Equal(0, run.ExitCode);
             var view3d = Assert.Single(run.BubbleViews("view3ds"));
             Assert.Equal("3D 1", (string)view3d["ViewName"]);
+            // exported in the Realistic style that the new view was given: with appearance materials
+            Assert.True((bool)JObject.Parse(File.ReadAllText((string)view3d["FilePath"]))["appearanceMaterials"]);
             Assert.Equal(new[] { "Level 1", "A101 - Plan" }, run.BubbleViews("view2ds").Select(v => (string)v["ViewName"]));
             var bubble = run.Bubble;
             Assert.Equal(Path.Combine(run.Output, "preview.png"), (string)bubble["modelThumbnailPath"]);
