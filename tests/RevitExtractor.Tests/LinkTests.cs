@@ -97,7 +97,7 @@ namespace RevitExtractor.Tests
         }
 
         [Fact]
-        public void TranslatorCountsFailedAndTimedOutClientsAsDone()
+        public async System.Threading.Tasks.Task TranslatorCountsFailedAndTimedOutClientsAsDone()
         {
             var options = ConvertionOptions.BuildFrom(new[] { Path.Combine(Run.Sample, "sample.rvt"), "3" });
             var name = "RevitExtractor.Tests." + Path.GetRandomFileName();
@@ -106,15 +106,16 @@ namespace RevitExtractor.Tests
                 var connected = server.WaitForConnectionAsync();
                 using (var client = new IPCClient(name))
                 {
-                    connected.Wait();
+                    await connected;
                     var status = new ExtractionStatus(options, client);
                     var writer = new StreamWriter(server) { AutoFlush = true, NewLine = "\n" };
                     writer.WriteLine(MessageFactory.ToJson(new Export2DFailedNotification()));
-                    Assert.False(status.AdditionalClientsCompleted.Wait(500));
+                    var completed = status.AdditionalClientsCompleted;
+                    Assert.NotSame(completed, await System.Threading.Tasks.Task.WhenAny(completed, System.Threading.Tasks.Task.Delay(500)));
                     writer.WriteLine(MessageFactory.ToJson(new Export2DTimeoutNotification()));
 
-                    Assert.True(status.AdditionalClientsCompleted.Wait(5000));
-                    Assert.Equal("ViewableIdMsgCnt = 0; TimeoutMsgCnt = 1; ExceptionMsgCnt = 1", status.AdditionalClientsCompleted.Result.ToString());
+                    Assert.Same(completed, await System.Threading.Tasks.Task.WhenAny(completed, System.Threading.Tasks.Task.Delay(5000)));
+                    Assert.Equal("ViewableIdMsgCnt = 0; TimeoutMsgCnt = 1; ExceptionMsgCnt = 1", (await completed).ToString());
                     Assert.False(status.PropertyDBReady.IsCompleted);
                 }
             }
