@@ -63,9 +63,11 @@ namespace Autodesk.AECDMSharedComponentFactory
             this.scope = scope;
             this.logger = logger;
         }
+
+        internal bool HasCredentials => !string.IsNullOrEmpty(clientId) && !string.IsNullOrEmpty(clientSecret);
     }
 
-    // Holds its settings only: the stand-in service is local and asks for no token.
+    // Holds its settings only: the stand-in service is local and asks for no token, but a sign-in needs a client id and secret.
     public class ForgeOAuth2TokenProvider
     {
         private readonly ForgeOAuth2TokenProviderOptions options;
@@ -74,6 +76,8 @@ namespace Autodesk.AECDMSharedComponentFactory
         {
             this.options = options ?? throw new ArgumentNullException(nameof(options));
         }
+
+        internal bool HasCredentials => options.HasCredentials;
     }
 
     public class SharedComponentLogger

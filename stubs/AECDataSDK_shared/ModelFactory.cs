@@ -47,6 +47,10 @@ namespace Autodesk.AECDMSharedComponentFactory
             {
                 error = new Error(ErrorCode.MissingConfiguration, "missing " + string.Join(", ", missing));
             }
+            else if (!tokenProvider.HasCredentials)
+            {
+                error = new Error(ErrorCode.AuthenticationFailed, "sign-in failed: no client id or secret");
+            }
             else if (document == null)
             {
                 error = new Error(ErrorCode.InvalidDocument, "no Revit document");

@@ -6,7 +6,8 @@ namespace Autodesk.AECDMSharedComponent.UtilityData
         Success = 0,
         MissingConfiguration = 1,
         InvalidDocument = 2,
-        WriteFailed = 3
+        WriteFailed = 3,
+        AuthenticationFailed = 4
     }
 
     public class Error

@@ -1,5 +1,6 @@
 // Stand-in for the model-derivative service's main process: serves one named pipe per RevitExtractor_Client, starts the
-// clients, prints their messages as JSON lines, writes bubble.json and relays the messages the clients exchange.
+// clients, prints their messages as JSON lines, writes bubble.json and relays the messages the clients exchange. A worker
+// (client index > 0) that ends without its 2D result is reported to client 0 as timed out (it reported TIMEOUT) or failed.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -21,6 +22,8 @@ namespace MainProcess
         static StreamWriter[] writers;
         static object[] writeLocks;
         static TaskCompletionSource<bool>[] connected;
+        static bool[] sent2DResult;
+        static bool[] timedOut;
         static string outdir;
 
         static int Main(string[] args)
@@ -40,6 +43,8 @@ namespace MainProcess
             writers = new StreamWriter[count];
             writeLocks = new object[count];
             connected = new TaskCompletionSource<bool>[count];
+            sent2DResult = new bool[count];
+            timedOut = new bool[count];
             var clients = new Process[count];
             var servings = new Task[count];
             for (int i = 0; i < count; i++)
@@ -53,7 +58,15 @@ namespace MainProcess
             {
                 clients[i] = StartClient(clientDll, args, i, scope);
                 var index = i;
-                servings[i] = Task.Run(() => Serve(index, clients[index]));
+                servings[i] = Task.Run(() =>
+                {
+                    Serve(index, clients[index]);
+                    if (index != 0 && !sent2DResult[index])
+                    {
+                        Log($"client {index} ended without its 2D result");
+                        Send(0, MessageFactory.ToJson(timedOut[index] ? new Export2DTimeoutNotification() : new Export2DFailedNotification()));
+                    }
+                });
             }
             foreach (var client in clients)
             {
@@ -201,7 +214,12 @@ namespace MainProcess
             }
             else if ((msg is ViewableIdMsg || msg is Export2DFailedNotification || msg is Export2DTimeoutNotification) && index != 0)
             {
+                sent2DResult[index] = true;
                 Send(0, line);
+            }
+            if (msg is StatusReportMsg error && error.Message == "DSM_ErrorMessage" && error.ErrorCode == ErrorCodes.Timeout)
+            {
+                timedOut[index] = true;
             }
         }
 

@@ -144,7 +144,7 @@ namespace Autodesk.Revit.DB
 
         private static List<View> ExportableViews(IEnumerable<View> views)
         {
-            return views.Where(v => v != null && v.CanBePrinted && !(v is ViewSchedule)).Distinct().ToList();
+            return views.Where(v => v != null && v.CanBePrinted).Distinct().ToList();
         }
 
         private JObject ExportContent(string format, IList<View> views, out IList<string> uniqueIds)

@@ -135,12 +135,13 @@ namespace RevitExtractor.Tests
             using (var attributes = FolderAttributes.Create(folder))
             {
                 Assert.Equal(("Model", "rvt", null), (attributes.AttrCategory, attributes.AttrType, attributes.AttrName));
-                attributes.AttrName = "Sample";
+                attributes.AttrName = "Level=1 copy";
                 attributes.AttrType = "rvt2";
                 attributes.Save();
             }
 
-            Assert.Equal(new[] { "Category = Model", "Type = rvt2", "Name = Sample" }, File.ReadAllLines(Path.Combine(folder, ".properties")));
+            Assert.Equal(new[] { "Category = Model", "Type = rvt2", "Name = Level=1 copy" }, File.ReadAllLines(Path.Combine(folder, ".properties")));
+            Assert.Equal("Level=1 copy", FolderAttributes.Create(folder).AttrName);
             Assert.Throws<FileNotFoundException>(() => FolderAttributes.Create(Path.Combine(folder, "missing")));
         }
 

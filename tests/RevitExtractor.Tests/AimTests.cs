@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Autodesk.ExtractorUtility;
@@ -8,6 +9,9 @@ namespace RevitExtractor.Tests
 {
     public class AimTests
     {
+        // The sign-in needs a client id and secret; any will do.
+        private static readonly Dictionary<string, string> Credentials = new Dictionary<string, string> { ["EXTRACTOR_CredentialKey"] = "client", ["EXTRACTOR_CredentialSecret"] = "secret" };
+
         private static object Index(string projectId = "proj1")
         {
             return new { PropertyDbStorageType = "SQLite_SVF2", HubId = "hub1", ProjectId = projectId, ModelIds = new { Production = "model1" }, LineageUrn = "urn:lineage", VersionUrn = "urn:version:1", Region = "EMEA" };
@@ -16,7 +20,7 @@ namespace RevitExtractor.Tests
         [Fact]
         public void AimExportWritesTheReportAndTheAecdmBubble()
         {
-            var run = Run.Start(Run.Model(index: Index()), 1, "--env", "Production");
+            var run = Run.Start(Run.Model(index: Index()), 1, Credentials, "--env", "Production");
 
             Assert.Equal(0, run.ExitCode);
             Assert.Equal(new[] { "Resolve the link files.", "Export properties to AIM.", "Create AECDM bubble json files" }, run.TaskTimings());
@@ -35,7 +39,7 @@ namespace RevitExtractor.Tests
         [Fact]
         public void AimServiceErrorIsReported()
         {
-            var run = Run.Start(Run.Model(index: Index(projectId: null)), 1, "--env", "Production");
+            var run = Run.Start(Run.Model(index: Index(projectId: null)), 1, Credentials, "--env", "Production");
 
             var report = JObject.Parse(File.ReadAllText(Path.Combine(run.Output, "Resource", "aimReport.json")));
             Assert.False((bool)report["success"]);
@@ -55,7 +59,7 @@ namespace RevitExtractor.Tests
         [Fact]
         public void SeveralProcessesLeaveTheAimExportToTheTranslator()
         {
-            var run = Run.Start(Run.Model(index: Index()), 3, "--env", "Production");
+            var run = Run.Start(Run.Model(index: Index()), 3, Credentials, "--env", "Production");
 
             Assert.Equal(0, run.ExitCode);
             var timings = run.Messages.Where(m => m.SelectToken("ComplexFieldProps.rvt-TaskData") != null).GroupBy(m => (int)m["Client"])

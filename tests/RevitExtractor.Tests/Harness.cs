@@ -6,8 +6,7 @@ using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
-// The clients of one job share marks in the temp folder ("<client>.RenderInitialized.txt", held open while they
-// run): one job at a time, as on a service machine.
+// One job at a time, as on a service machine.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace RevitExtractor.Tests
@@ -60,16 +59,25 @@ namespace RevitExtractor.Tests
             using (var process = Process.Start(start))
             {
                 process.ErrorDataReceived += (sender, e) => { };
-                process.BeginErrorReadLine();
-                string line;
-                while ((line = process.StandardOutput.ReadLine()) != null)
+                process.OutputDataReceived += (sender, e) =>
                 {
-                    var printed = JObject.Parse(line);
-                    var message = (JObject)printed["message"];
-                    message["Client"] = printed["client"];
-                    run.Messages.Add(message);
+                    if (e.Data != null)
+                    {
+                        var printed = JObject.Parse(e.Data);
+                        var message = (JObject)printed["message"];
+                        message["Client"] = printed["client"];
+                        run.Messages.Add(message);
+                    }
+                };
+                process.BeginErrorReadLine();
+                process.BeginOutputReadLine();
+                var ended = process.WaitForExit(120000);
+                if (!ended)
+                {
+                    process.Kill(true);
                 }
-                Assert.True(process.WaitForExit(120000), "the main process did not end");
+                Assert.True(ended, "the main process did not end");
+                process.WaitForExit();
                 run.ExitCode = unchecked((sbyte)process.ExitCode);
             }
             return run;

@@ -82,6 +82,15 @@ namespace RevitExtractor.Tests
         }
 
         [Fact]
+        public void WorkerWithoutTwoDResultLetsTheTranslatorFinish()
+        {
+            var run = Run.Start(Run.Model(), 2, "--propdb", "--postpropdb");
+
+            Assert.Equal(0, run.ExitCode);
+            Assert.Contains("Result: ViewableIdMsgCnt = 0; TimeoutMsgCnt = 0; ExceptionMsgCnt = 1", run.Log);
+        }
+
+        [Fact]
         public void PropertyDatabaseThatFailsStopsTheTwoDClients()
         {
             var model = Run.Model();

@@ -76,7 +76,7 @@ namespace Autodesk.RevitExtractor
                     line = reader.ReadLine();
                     while (!String.IsNullOrEmpty(line))
                     {
-                        string[] values = line.Split('=');
+                        string[] values = line.Split('=', 2);
                         m_Properties.Add(values[0].Trim(), values[1].Trim());
                         line = reader.ReadLine();
                     }

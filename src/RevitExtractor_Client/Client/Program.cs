@@ -473,7 +473,7 @@ namespace Autodesk.RevitExtractor
             }
 
             Directory.CreateDirectory(options.TempRoot);
-            File.Create(Path.Combine(options.TempRoot, $"{options.ClientType}.RenderInitialized.txt"));
+            File.Create(Path.Combine(options.TempRoot, $"{options.ClientType}.RenderInitialized.txt")).Dispose();
         }
 
         private static void ExitRevit()
