@@ -92,7 +92,7 @@ namespace Autodesk.RevitExtractor.Artifact.Viewports
 
         private static double[] GetModelToSheetTransform(Revit.DB.Viewport viewport, UV sheetOutlineMinPoint, View view)
         {
-            if (!view.HasViewTransforms() && !viewport.HasViewportTransforms()) return null;
+            if (!view.HasViewTransforms() || !viewport.HasViewportTransforms()) return null;
 
             Transform modelToView = null;
             Transform viewToSheet;
@@ -254,7 +254,7 @@ namespace Autodesk.RevitExtractor.Artifact.Viewports
             try
             {
                 var regions = new FilteredElementCollector(view.Document)
-                    .OfCategory(BuiltInCategory.OST_DetailComponents).ToList();
+                    .OfCategory(BuiltInCategory.OST_PlanRegion).ToList();
 
                 return regions.Any(region => region.OwnerViewId.Value() == view.Id.Value());
             }

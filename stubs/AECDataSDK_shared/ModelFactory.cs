@@ -141,7 +141,7 @@ namespace Autodesk.AECDMSharedComponentFactory
 
                 watch.Restart();
                 RegisterParameters(parameters.Values, report.AECDMParameterMetrics);
-                durations["RegisterParameters"] = watch.Elapsed;
+                durations["RegisterParameters"] = report.AECDMParameterMetrics.RegisterParamTime = watch.Elapsed;
 
                 if (configs.DumpExportingDataToLocalJson)
                 {

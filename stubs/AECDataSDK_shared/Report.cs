@@ -38,6 +38,7 @@ namespace Autodesk.AECDMSharedComponentFactory
         public long DuplicatedParamsCount { get; internal set; }
         public long ErrorRegisteredParamsCount { get; internal set; }
         public long NewlyRegisteredParamsCount { get; internal set; }
+        public TimeSpan RegisterParamTime { get; internal set; }
         public long UniqueBuiltinParamsCount { get; internal set; }
     }
 

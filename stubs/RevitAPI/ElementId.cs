@@ -76,6 +76,7 @@ namespace Autodesk.Revit.DB
         OST_Rooms = -2000160,
         OST_CurtainWallPanels = -2000170,
         OST_CurtainWallMullions = -2000171,
+        OST_PlanRegion = -2000191,
         OST_Grids = -2000220,
         OST_Levels = -2000240,
         OST_Dimensions = -2000260,

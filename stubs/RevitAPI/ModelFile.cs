@@ -71,7 +71,7 @@
 //   | { "type": "HermiteSpline", "controlPoints": [XYZ, ...], "periodic": false }
 //   | { "type": "NurbSpline", "degree": 3, "knots": [...], "controlPoints": [XYZ, ...], "weights": [...] }
 // Derived when the model does not give them: ELEM_TYPE_PARAM (elements with a type); Level: LEVEL_ELEV, LEVEL_IS_BUILDING_STORY,
-// LEVEL_IS_STRUCTURAL, LEVEL_IS_DATUM_DISABLED, DATUM_VOLUME_OF_INTEREST, ROOM_COMPUTATION_HEIGHT; ViewPlan: PLAN_VIEW_LEVEL,
+// LEVEL_IS_STRUCTURAL, LEVEL_IS_DATUM_DISABLED, DATUM_VOLUME_OF_INTEREST, ROOM_COMPUTATION_HEIGHT; ViewPlan: PLAN_VIEW_LEVEL (not templates),
 // VIEWER_VOLUME_OF_INTEREST_CROP; views with a projection: VIEWER_CROP_REGION, and when the model has phases VIEW_PHASE (last
 // phase) and VIEW_PHASE_FILTER (the default phase filter); BasePoint: BASEPOINT_ELEVATION_PARAM.
 using System;
@@ -179,7 +179,10 @@ namespace Autodesk.Revit.DB
                 case View view:
                     if (view is ViewPlan plan)
                     {
-                        AddBuiltIn(plan, BuiltInParameter.PLAN_VIEW_LEVEL, StorageType.String, plan.GenLevel?.Name, Specs.Text, true);
+                        if (!plan._isTemplate)
+                        {
+                            AddBuiltIn(plan, BuiltInParameter.PLAN_VIEW_LEVEL, StorageType.String, plan.GenLevel?.Name, Specs.Text, true);
+                        }
                         AddBuiltIn(plan, BuiltInParameter.VIEWER_VOLUME_OF_INTEREST_CROP, StorageType.ElementId, ElementId.InvalidElementId, string.Empty, false);
                     }
                     if (view.HasViewTransforms())

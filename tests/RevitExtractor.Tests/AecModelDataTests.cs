@@ -16,7 +16,7 @@ namespace RevitExtractor.Tests
     {
         private const string Uid = "6f1c3e1a-2b4d-4c8e-9a7f-0d5e2b3c4a10-000000";
 
-        /// <summary>The sample with grids, a scope box, floor, ceiling, roof, a corrupted plan on a sheet and a link.</summary>
+        /// <summary>The sample with grids, a scope box, floor, ceiling, roof, a corrupted plan on a sheet, a plan template, a detail item and a link.</summary>
         private static string Model()
         {
             var model = Run.Model(m =>
@@ -32,6 +32,8 @@ namespace RevitExtractor.Tests
                     "{'id':111,'class':'Ceiling','name':'Ceiling','category':'OST_Ceilings','levelId':1}",
                     "{'id':112,'class':'FootPrintRoof','name':'Roof','category':'OST_Roofs','levelId':2}",
                     "{'id':65,'class':'ViewPlan','name':'Level 2','levelId':2,'typeId':51,'corrupted':true}",
+                    "{'id':66,'class':'ViewPlan','name':'Plan Template','typeId':51,'isTemplate':true}",
+                    "{'id':67,'class':'Element','name':'Detail','category':'OST_DetailComponents','ownerViewId':61}",
                     "{'id':73,'class':'ViewSheet','name':'Upper','sheetNumber':'A102','typeId':52,'viewportIds':[74]}",
                     "{'id':74,'class':'Viewport','sheetId':73,'viewId':65,'boxOutline':{'min':[1,1,0],'max':[2,2,0]}}",
                     "{'id':95,'class':'RevitLinkType','name':'link.rvt','path':'link.rvt','pathType':'Relative'}",
@@ -69,6 +71,7 @@ namespace RevitExtractor.Tests
             Assert.Equal((Uid + "46", "FloorPlan", 100), ((string)viewport["SheetGuid"], (string)viewport["ViewType"], (int)viewport["Scale"]));
             Assert.Equal(new[] { 0.01, 0, 0, 0, 0.01, 0, 0, 0, 0.01, 1.25, 0.85, 0 }, viewport["ModelToSheetTransform"].Select(v => Math.Round((double)v, 9)));
             Assert.Equal(4.0, (double)viewport["Extensions"]["viewRange"]["CutPlane"]["Offset"]);
+            Assert.False((bool)viewport["Extensions"]["hasRegions"]);
             var grids = data["Grids"].ToDictionary(g => (string)g["Label"]);
             Assert.Equal(new[] { "A", "B", "C" }, grids.Keys.OrderBy(k => k));
             Assert.Equal(new[] { 21.2132, 21.2132, 0 }, grids["B"]["Segments"][0]["Points"]["midPoint"].Select(v => Math.Round((double)v, 4)));

@@ -51,7 +51,7 @@ namespace Autodesk.RevitExtractor.Artifact.Levels
                 layer.Extension.AddIfNotNull("computationHeight", level.GetLengthPropertyValue(BuiltInParameter.ROOM_COMPUTATION_HEIGHT));
 
                 // ground plane
-                layer.Extension.AddIfNotNull("groundPlane", level.get_Parameter(BuiltInParameter.LEVEL_IS_DATUM_DISABLED).AsInteger() != 0);
+                layer.Extension.AddIfNotNull("groundPlane", level.get_Parameter(BuiltInParameter.LEVEL_IS_DATUM_DISABLED)?.AsInteger() != 0);
 
                 // storey above
                 layer.Extension.AddIfNotNull("storyAbove", level.get_Parameter(BuiltInParameter.LEVEL_HOST)?.AsString());

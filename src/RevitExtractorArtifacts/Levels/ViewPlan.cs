@@ -76,7 +76,7 @@ namespace Autodesk.RevitExtractor.Artifact.Levels
 
         private static string GetAssociatedLevelName(Autodesk.Revit.DB.ViewPlan viewPlan)
         {
-            return viewPlan.get_Parameter(BuiltInParameter.PLAN_VIEW_LEVEL).AsString();
+            return viewPlan.get_Parameter(BuiltInParameter.PLAN_VIEW_LEVEL)?.AsString();
         }
 
         private static string GetParentViewName(Autodesk.Revit.DB.ViewPlan viewPlan)

@@ -68,7 +68,7 @@ namespace Autodesk.RevitExtractor.Task
                 }
                 catch (System.Exception ex)
                 {
-                    ReportPartError("Error exporting DWG: " + ex, ErrorCodes.DWG_OUT_OF_MEMORY);
+                    ReportPartError("Error exporting DWG: " + ex, ex is System.OutOfMemoryException ? ErrorCodes.DWG_OUT_OF_MEMORY : ErrorCodes.EXPORTER_EXPORT_2DVIEW_ERROR);
                 }
             }
         }

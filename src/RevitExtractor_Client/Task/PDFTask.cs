@@ -127,6 +127,7 @@ namespace Autodesk.RevitExtractor.Task
             }
 
             info.Status = success ? GeometryNodeStatus.Ok : GeometryNodeStatus.Failed;
+            info.ExposedTime = timer.ElapsedMilliseconds;
             ReportExportExceptionMsg(info);
             if (success)
             {
@@ -139,7 +140,6 @@ namespace Autodesk.RevitExtractor.Task
             });
             progress.Set(1.0);
             info.FilePath = origFolder;
-            info.ExposedTime = timer.ElapsedMilliseconds;
         }
 
         private void SaveViewableIds(Dictionary<string, HashSet<string>> viewElements)

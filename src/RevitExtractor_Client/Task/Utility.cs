@@ -98,7 +98,10 @@ namespace Autodesk.RevitExtractor.Task
 
             public void Dispose()
             {
-                Log.InfoFormat("{0}: {1} ms, peak memory {2}", m_description, m_watch.ElapsedMilliseconds, MemoryUtility.PeakMemoryUsageString(Process.GetCurrentProcess()));
+                using (Process process = Process.GetCurrentProcess())
+                {
+                    Log.InfoFormat("{0}: {1} ms, peak memory {2}", m_description, m_watch.ElapsedMilliseconds, MemoryUtility.PeakMemoryUsageString(process));
+                }
             }
         }
     }

@@ -288,6 +288,7 @@ namespace Autodesk.RevitExtractor.Task
             report.AimExportMetrics.RvtParamMetrics.NewlyRegisteredParamsCount = sharedComponentReport.AECDMParameterMetrics.NewlyRegisteredParamsCount;
             report.AimExportMetrics.RvtParamMetrics.DuplicatedInHubParamsCount = sharedComponentReport.AECDMParameterMetrics.DuplicatedParamsCount;
             report.AimExportMetrics.RvtParamMetrics.ErrorRegisteredParamsCount = sharedComponentReport.AECDMParameterMetrics.ErrorRegisteredParamsCount;
+            report.AimExportMetrics.RvtParamMetrics.RegisterParamTime = sharedComponentReport.AECDMParameterMetrics.RegisterParamTime;
             return report;
         }
 

@@ -241,6 +241,11 @@ namespace Autodesk.RevitExtractor.Task
                 using (var loadResult = rlt.LoadFrom(extRef, null) as LinkLoadResult)
                 {
                     LinkLoadResultType result = loadResult.LoadResult;
+                    if (result != LinkLoadResultType.LinkLoaded && ShouldReportMessage())
+                    {
+                        GeometryNodeMessage geometryNodeMessage = new GeometryNodeMessage(GeometryNodeMessageType.Error, ErrorCodes.RevitSdk_Linkfailedtoreload_Exception, rlt.Name);
+                        ReportPartStatusChanged(new Autodesk.ExtractorUtility.StatusReportMsg { Message = "DSM_ErrorMessage", FileProps = new Dictionary<string, string> { ["value"] = GeometryNodeMessage.JSONStringify(geometryNodeMessage) } });
+                    }
                 }
             }
             catch (Exception e)

@@ -55,7 +55,10 @@ namespace Autodesk.RevitExtractor.Task
                 mCurrentView = curview;
 
                 string friendlyViewName = ViewResolver.GetViewDisplayName(curview); // can't use curview.Name as it might have incorrect view name ending character
-                Log.DebugFormat("Start View: {0}, {1}", curview.Name, MemoryUtility.PeakMemoryUsageString(Process.GetCurrentProcess()));
+                using (Process process = Process.GetCurrentProcess())
+                {
+                    Log.DebugFormat("Start View: {0}, {1}", curview.Name, MemoryUtility.PeakMemoryUsageString(process));
+                }
                 _viewProgress.Set(0.1);
 
                 CameraInformation camera = new CameraInformation();
@@ -149,6 +152,7 @@ namespace Autodesk.RevitExtractor.Task
                     }
                 }
 
+                view3DInfo.ExposedTime = watch.ElapsedMilliseconds;
                 StatusReportMsg msg = new StatusReportMsg
                 {
                     Message = "DSM_ViewInformation",
@@ -160,8 +164,6 @@ namespace Autodesk.RevitExtractor.Task
 
                 ReportPartStatusChanged(msg);
                 _viewProgress.Set(1);
-
-                view3DInfo.ExposedTime = watch.ElapsedMilliseconds;
             }
 
         }

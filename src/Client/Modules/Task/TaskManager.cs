@@ -220,7 +220,10 @@ namespace Autodesk.RevitExtractor.Task
 
                     taskData["rvt-TaskName"] = description;
                     taskData["rvt-ElapsedTime"] = watch.ElapsedMilliseconds.ToString();
-                    taskData["rvt-PeakPhysicalMemoryUsage"] = MemoryUtility.PeakMemoryUsageString(Process.GetCurrentProcess());
+                    using (Process process = Process.GetCurrentProcess())
+                    {
+                        taskData["rvt-PeakPhysicalMemoryUsage"] = MemoryUtility.PeakMemoryUsageString(process);
+                    }
                     taskData["rvt-Status"] = status.ToString().ToLower();
 
                     timingInfo.ComplexFieldProps["rvt-TaskData"] = taskData;

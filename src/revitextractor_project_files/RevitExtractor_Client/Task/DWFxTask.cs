@@ -154,7 +154,10 @@ namespace Autodesk.RevitExtractor.Task
                 Progress singleProgress = new Progress(this);
                 mCurrentView = view;
                 var success = true;
-                Log.DebugFormat("Start View: {0}, {1}", view.Name, Autodesk.ExtractorUtility.MemoryUtility.PeakMemoryUsageString(Process.GetCurrentProcess()));
+                using (Process process = Process.GetCurrentProcess())
+                {
+                    Log.DebugFormat("Start View: {0}, {1}", view.Name, Autodesk.ExtractorUtility.MemoryUtility.PeakMemoryUsageString(process));
+                }
 
                 DWFXExportOptions dwfxOpts = GetDWFExportOptions();
                 string origViewName = ViewResolver.GetViewDisplayName(view);
@@ -249,11 +252,11 @@ namespace Autodesk.RevitExtractor.Task
                     info.Status = GeometryNodeStatus.Failed;
                     Save2DViewError(info, "Error detected when exporting dwfx for View [" + origViewName + "]: failed to export dwfx for this view.", origViewName);
                 }
+                info.ExposedTime = timer.ElapsedMilliseconds;
                 ReportExportExceptionMsg(info);
                 ReportDwfxReady(new ExportedDwfx(info.FilePath, GeometryNodeInformation.JSONStringify(info), success));
                 singleProgress.Set(1.0);
                 info.FilePath = origFpath;
-                info.ExposedTime = timer.ElapsedMilliseconds;
             }
             if (IndexJSON.GeneratePropertyDB && dbManager != null)
             {
