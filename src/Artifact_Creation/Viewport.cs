@@ -269,7 +269,7 @@ namespace Autodesk.RevitExtractor.Artifact.Viewports
         private void CollectOffsets(View view)
         {
             if (view == null) return;
-            var viewRangeBottomParam = view.get_Parameter(BuiltInParameter.VIEWER_BOUND_OFFSET_BOTTOM);
+            var viewRangeBottomParam = view.get_Parameter(BuiltInParameter.VIEWER_BOUND_FAR_CLIPPING);
             if (viewRangeBottomParam != null)
                 Extensions.AddIfNotNull("farClipping", viewRangeBottomParam.AsInteger());
 

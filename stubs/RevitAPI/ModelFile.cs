@@ -117,7 +117,7 @@ namespace Autodesk.Revit.DB
             [BuiltInParameter.DUCT_FITTING_AND_ACCESSORY_PRESSURE_DROP] = "Pressure Drop",
             [BuiltInParameter.PIPE_FITTING_AND_ACCESSORY_PRESSURE_DROP] = "Pressure Drop",
             [BuiltInParameter.VIEW_PARENT_VIEW_NAME] = "Parent View",
-            [BuiltInParameter.VIEWER_BOUND_OFFSET_BOTTOM] = "Far Clip Offset",
+            [BuiltInParameter.VIEWER_BOUND_FAR_CLIPPING] = "Far Clipping",
             [BuiltInParameter.VIEWER_CROP_REGION_OFFSET] = "Crop Region Offset",
         };
 
