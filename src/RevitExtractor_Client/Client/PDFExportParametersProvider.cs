@@ -99,8 +99,8 @@ namespace Autodesk.RevitExtractor
             paramDict.SetValue(ViewRegionPropertyUnitKey, viewRegionUnits);
             paramDict.SetValue(ViewRegionPropertyTransformKey, realViewRegionTransform);
 
-            var elemId = document.GetElement(_currentViewportId);
-            if (elemId is null)
+            var viewport = document.GetElement(_currentViewportId);
+            if (viewport is null)
             {
                 _log.Error($"viewport({_currentViewportId}) not found in document.");
                 return null;
@@ -130,7 +130,7 @@ namespace Autodesk.RevitExtractor
                 outputUnitCoordinatesTransform.BasisZ.X, outputUnitCoordinatesTransform.BasisZ.Y, outputUnitCoordinatesTransform.BasisZ.Z, 0,
                 outputUnitCoordinatesTransform.Origin.X, outputUnitCoordinatesTransform.Origin.Y, outputUnitCoordinatesTransform.Origin.Z, 1 };
 
-            return new PDFParameter(elemId.UniqueId, paramDict);
+            return new PDFParameter(viewport.UniqueId, paramDict);
         }
 
         /// <summary>

@@ -212,16 +212,16 @@ namespace Autodesk.RevitExtractor.Data
                     case ElementId value:
                         if (kvp.Key.Value() == (long) BuiltInParameter.ELEM_TYPE_PARAM)
                         {
-                            Element prop1 = element.Document.GetElement(value);
-                            if (prop1 != null)
+                            Element type = element.Document.GetElement(value);
+                            if (type != null)
                             {
-                                string txt = prop1.Name;
-                                ElementId categoryId = element.GetTypeId();
-                                Element category = element.Document.GetElement(categoryId);
-                                if (category != null)
+                                string txt = type.Name;
+                                ElementId typeId = element.GetTypeId();
+                                Element typeElement = element.Document.GetElement(typeId);
+                                if (typeElement != null)
                                 {
                                     Parameter familyParamater =
-                                        category.get_Parameter(BuiltInParameter.SYMBOL_FAMILY_NAME_PARAM);
+                                        typeElement.get_Parameter(BuiltInParameter.SYMBOL_FAMILY_NAME_PARAM);
                                     if (familyParamater != null)
                                     {
                                         var famParamId = familyParamater.Id;

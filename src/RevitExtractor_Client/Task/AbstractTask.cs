@@ -263,10 +263,10 @@ namespace Autodesk.RevitExtractor.Task
 
             IEnumerable<ElementId> view2dIds = Enumerable.Empty<ElementId>();
             var has3dViewInJSON = (Context.IndexJSON.Selected3DViewIdsToExport != null);
-            var hasOwnViewInJSON = (Context.IndexJSON.Selected2DViewIdsToExport != null);
-            if (hasOwnViewInJSON || has3dViewInJSON)
+            var has2dViewInJSON = (Context.IndexJSON.Selected2DViewIdsToExport != null);
+            if (has2dViewInJSON || has3dViewInJSON)
             {
-                if (hasOwnViewInJSON)
+                if (has2dViewInJSON)
                 {
                     view2dIds = Context.IndexJSON.Selected2DViewIdsToExport.Select(idOrUniqueId => idOrUniqueId.Id is string? Document.GetElement(idOrUniqueId.Id as string) as View : Document.GetElement(RevitIdUtils.Int64ToElementId((long)idOrUniqueId.Id)) as View)
                                     .Where(view2d => view2d != null && view2d.CanBePrinted && !(view2d is View3D))

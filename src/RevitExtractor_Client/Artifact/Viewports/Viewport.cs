@@ -107,9 +107,9 @@ namespace Autodesk.RevitExtractor.Artifact.Viewports
             if (projectionTransforms.Count > 1)
                 return null;
 
-            var svgBoundary = projectionTransforms.First();
-            if (svgBoundary != null)
-                modelToView = svgBoundary.GetModelToProjectionTransform();
+            var transformWithBoundary = projectionTransforms.First();
+            if (transformWithBoundary != null)
+                modelToView = transformWithBoundary.GetModelToProjectionTransform();
             
             if (modelToView == null)
             {
@@ -269,19 +269,19 @@ namespace Autodesk.RevitExtractor.Artifact.Viewports
         private void CollectOffsets(View view)
         {
             if (view == null) return;
-            var viewRangeBottomParam = view.get_Parameter(BuiltInParameter.VIEWER_BOUND_FAR_CLIPPING);
-            if (viewRangeBottomParam != null)
-                Extensions.AddIfNotNull("farClipping", viewRangeBottomParam.AsInteger());
+            var farClippingParam = view.get_Parameter(BuiltInParameter.VIEWER_BOUND_FAR_CLIPPING);
+            if (farClippingParam != null)
+                Extensions.AddIfNotNull("farClipping", farClippingParam.AsInteger());
 
-            var viewRangeAdjustParam = view.get_Parameter(BuiltInParameter.VIEWER_CROP_REGION);
-            if (viewRangeAdjustParam != null && viewRangeAdjustParam.AsInteger() == 1)
+            var farClipOffsetActiveParam = view.get_Parameter(BuiltInParameter.VIEWER_CROP_REGION);
+            if (farClipOffsetActiveParam != null && farClipOffsetActiveParam.AsInteger() == 1)
                 Extensions.AddIfNotNull("farClipOffsetActive", true);
             else
                 Extensions.AddIfNotNull("farClipOffsetActive", false);
 
-            var viewRangeOffSetParam = view.get_Parameter(BuiltInParameter.VIEWER_CROP_REGION_OFFSET);
-            if (viewRangeOffSetParam != null)
-                Extensions.AddIfNotNull("farClipOffset", viewRangeOffSetParam.AsDouble());
+            var farClipOffsetParam = view.get_Parameter(BuiltInParameter.VIEWER_CROP_REGION_OFFSET);
+            if (farClipOffsetParam != null)
+                Extensions.AddIfNotNull("farClipOffset", farClipOffsetParam.AsDouble());
         }
 
         private Dictionary<string, object> GetViewRangeSettings(ViewPlan view)
